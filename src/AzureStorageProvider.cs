@@ -43,6 +43,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             // The whole blob is buffered in memory before returning, so memory use grows with file
             // size.
             await downloadInfo.Value.Content.CopyToAsync(dataStream);
+            dataStream.Position = 0;
             return dataStream;
         }
 
@@ -148,6 +149,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             var options = new BlobUploadOptions()
             {
                 HttpHeaders = blobHttpHeaders,
+                Conditions = new BlobRequestConditions { IfNoneMatch = ETag.All },
                 Tags = new System.Collections.Generic.Dictionary<string, string>
                 {
                     { "ApplicationId", fileEntity.ApplicationId.ToString() }

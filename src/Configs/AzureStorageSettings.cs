@@ -28,6 +28,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage.Configs
             {
                 ConnectionString = setting.ConnectionString,
                 ContainerName = setting.ContainerName,
+                SplitPublicContainer = setting.SplitPublicContainer,
             };
         }
     }
