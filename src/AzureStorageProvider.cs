@@ -29,6 +29,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
     {
         private readonly IConfiguration _configuration;
         private readonly ILogger<AzureStorageProvider> _logger;
+        private static readonly HttpClient _httpClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(240) };
 
         public AzureStorageProvider(IConfiguration configuration, ILogger<AzureStorageProvider> logger)
         {
@@ -39,6 +40,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
         public override async Task<Stream> GetFileContentStreamAsync(FileEntity fileEntity)
         {
             var downloadInfo = await Download(fileEntity);
+            using var downloadedBlob = downloadInfo.Value;
             Stream dataStream = new MemoryStream();
             // The whole blob is buffered in memory before returning, so memory use grows with file
             // size.
@@ -93,7 +95,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
                 ApplicationId = fileEntity.ApplicationId,
                 FileMetadataObject = new FileMetadata()
                 {
-                    FileType = "image/gif"
+                    FileType = "image/jpeg"
                 },
                 ObjectId = fileEntity.ObjectId,
                 ObjectType = typeof(FileEntity).Name,
@@ -105,7 +107,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             // Example: ".../report v1.pdf" becomes ".../report_v1_pdf_preview.jpg". The extension
             // is kept in the name so that previews of files sharing a base name do not collide.
             var storePath = Utils.RemoveVietnameseSign(filePath).Replace("." + ext, "_" + ext + "_preview.jpg").Replace(" ", "_");
-            using var data = bmp.Encode(SKEncodedImageFormat.Png, 90);
+            using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 90);
             return await StoreStreamAsync(fileEntityTmp, storePath, data.AsStream(), actor);
         }
 
@@ -198,13 +200,13 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             // transfers.
             var options = new BlobClientOptions(BlobClientOptions.ServiceVersion.V2024_05_04)
             {
-                Transport = new Azure.Core.Pipeline.HttpClientTransport(new HttpClient() { Timeout = TimeSpan.FromSeconds(240) }),
+                Transport = new Azure.Core.Pipeline.HttpClientTransport(_httpClient),
                 Retry = { NetworkTimeout = TimeSpan.FromSeconds(240) }
             };
             var container = new BlobContainerClient(settings.ConnectionString, containerName, options);
-            // Access level applies only when the container is first created. An existing container
-            // keeps its current access.
-            if (isFilePublic)
+            // Only the separate public container allows anonymous reads. Access level applies only
+            // when the container is first created. An existing container keeps its current access.
+            if (settings.SplitPublicContainer & isFilePublic)
             {
                 await container.CreateIfNotExistsAsync(PublicAccessType.BlobContainer);
             }

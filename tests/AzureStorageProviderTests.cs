@@ -65,6 +65,18 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage.Tests
         }
 
         [Fact]
+        public async Task StoreContent_PublicFileFirstWithoutSplit_LeavesPrivateFilesUnreadable()
+        {
+            var provider = new AzureStorageProvider(Configuration(_container, false), NullLogger<AzureStorageProvider>.Instance);
+            await provider.StoreContentAsync(NewFile("photo.txt", isPublish: true), Content("public"), null);
+
+            var path = await provider.StoreContentAsync(NewFile("private.txt"), Content("private"), null);
+
+            var response = await Http.GetAsync(_blobService.GetBlobContainerClient(_container).GetBlobClient(path).Uri);
+            Assert.False(response.IsSuccessStatusCode);
+        }
+
+        [Fact]
         public async Task GetFileContentStream_ReadsByBarePathAndByFullUri()
         {
             var byPath = NewFile("a.txt");
@@ -139,13 +151,13 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage.Tests
             Assert.Equal("first", (await blob.DownloadContentAsync()).Value.Content.ToString());
         }
 
-        private IConfiguration Configuration(string containerName)
+        private IConfiguration Configuration(string containerName, bool splitPublicContainer = true)
         {
             return new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 { $"{_appId}:ConnectionString", "UseDevelopmentStorage=true" },
                 { $"{_appId}:ContainerName", containerName },
-                { $"{_appId}:SplitPublicContainer", "true" }
+                { $"{_appId}:SplitPublicContainer", splitPublicContainer.ToString() }
             }).Build();
         }
 
