@@ -44,7 +44,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             Stream dataStream = new MemoryStream();
             // The whole blob is buffered in memory before returning, so memory use grows with file
             // size.
-            await downloadInfo.Value.Content.CopyToAsync(dataStream);
+            await downloadedBlob.Content.CopyToAsync(dataStream);
             dataStream.Position = 0;
             return dataStream;
         }
@@ -69,15 +69,15 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
                 var storePath = $"{GenerateFolderName(fileEntity.ApplicationId.ToString())}/{Utils.RemoveVietnameseSign(fileEntity.FileMetadataObject.FileName)}";
                 storePath = storePath.Replace(" ", "_");
 
-                var sucess = await StoreStreamAsync(fileEntity, storePath, stream, actor);
+                var storedLocation = await StoreStreamAsync(fileEntity, storePath, stream, actor);
                 // StoreStreamAsync returns either a URI or a path. An empty result is treated as a
                 // failed upload.
-                if (string.IsNullOrEmpty(sucess))
+                if (string.IsNullOrEmpty(storedLocation))
                 {
                     throw new Exception("Cannot upload file.");
                 }
 
-                return sucess;
+                return storedLocation;
             }
             catch (Exception ex)
             {
@@ -90,7 +90,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
         public override async Task<string> StorePreviewImageAsync(SKBitmap bmp, FileEntity fileEntity, RequestUser actor)
         {
             //save image
-            var fileEntityTmp = new FileEntity()
+            var previewEntity = new FileEntity()
             {
                 ApplicationId = fileEntity.ApplicationId,
                 FileMetadataObject = new FileMetadata()
@@ -108,7 +108,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             // is kept in the name so that previews of files sharing a base name do not collide.
             var storePath = Utils.RemoveVietnameseSign(filePath).Replace("." + ext, "_" + ext + "_preview.jpg").Replace(" ", "_");
             using var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 90);
-            return await StoreStreamAsync(fileEntityTmp, storePath, data.AsStream(), actor);
+            return await StoreStreamAsync(previewEntity, storePath, data.AsStream(), actor);
         }
 
         public virtual async Task<string> StoreStreamAsync(FileEntity fileEntity, string storePath, Stream fileStream, RequestUser actor)
