@@ -191,7 +191,8 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             }
 
             var containerName = settings.ContainerName;
-            if (settings.SplitPublicContainer & isFilePublic)
+            var isPublicContainer = settings.SplitPublicContainer & isFilePublic;
+            if (isPublicContainer)
             {
                 containerName = settings.ContainerName + "-public";
             }
@@ -206,7 +207,7 @@ namespace GALREVAN.FileManagementService.StorageProviders.AzureStorage
             var container = new BlobContainerClient(settings.ConnectionString, containerName, options);
             // Only the separate public container allows anonymous reads. Access level applies only
             // when the container is first created. An existing container keeps its current access.
-            if (settings.SplitPublicContainer & isFilePublic)
+            if (isPublicContainer)
             {
                 await container.CreateIfNotExistsAsync(PublicAccessType.BlobContainer);
             }
